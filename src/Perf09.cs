@@ -44,6 +44,15 @@ public static partial class Perf09 {
       get { return BenchmarkDriver.ReporterThread; }
     }
 
+    // NumRows - Number of rows in the table, a multiple of transactionSize
+    // transactionSize - Number of rows updated in each transaction
+    public static int NumRows {
+      get { return 100000; }
+    }
+    public static int transactionSize {
+      get { return 1000; }
+    }
+
     /// <summary>
     /// Database names are joined into SQL text directly, so only nonempty names of letters, digits
     /// and underscores are accepted.
@@ -102,6 +111,14 @@ public static partial class Perf09 {
       }), Operators.CreateSequence(Operators.OperatorIntrinsics.RangeInt32(0, 1, NumRows-1)));
 
       trans.Commit();
+    }
+
+    public static void Initialize(RdmConnection conn) {
+      conn.Open();
+      DropDatabase(conn, "Perf09");
+      CreateThisDatabase(conn, "Perf09", new string[] { "CREATE TABLE Simple (id INTEGER PRIMARY KEY, int_col INTEGER)" });
+      conn.ChangeDatabase("Perf09");
+      AddRows(conn);
     }
 
     public static void UpdateRowsThread<T>(T _arg1) {
@@ -197,5 +214,27 @@ public static partial class Perf09 {
         else
             return null;
       }), 1));
+    }
+
+    internal sealed class UpdaterThreadStart {
+      public void Invoke() {
+        UpdateRowsThread<Unit>(null);
+      }
+    }
+
+    internal sealed class ReaderThreadStart {
+      public void Invoke() {
+        ReaderThread<Unit>(null);
+      }
+    }
+
+    internal sealed class ReporterThreadStart {
+      public void Invoke() {
+        ReporterThread<Unit>(null);
+      }
+    }
+
+    public static void Main() {
+      BenchmarkDriver.Run();
     }
 }
