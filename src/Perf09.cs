@@ -158,14 +158,10 @@ public static partial class Perf09 {
         else {
           // if we're at the end, need to start over at beginning and wrap if necessary
           int ret = minid;
-          // The range key runs 0, transactionSize, 2*transactionSize, ... and each value is used
-          // once as minid. Once the key reaches NumRows it is still emitted and the next key is 0,
-          // so a transaction with minid at or past NumRows matches no rows but still adds
-          // transactionSize to rowsUpdated.
           if ((ret < NumRows))
               return new FSharpOption<Tuple<int, int>>(new Tuple<int, int>(ret, minid+transactionSize));
           else
-              return new FSharpOption<Tuple<int, int>>(new Tuple<int, int>(ret, 0));
+              return new FSharpOption<Tuple<int, int>>(new Tuple<int, int>(0, transactionSize));
         }
       }), 0));
 

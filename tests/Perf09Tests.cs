@@ -37,6 +37,14 @@ public class Perf09Tests {
     return output.ToString();
   }
 
+  static void RunUntil(Action<int> job, Func<bool> done) {
+    Thread thread = new Thread(() => job(0));
+    thread.Start();
+    Assert.True(SpinWait.SpinUntil(done, 60000));
+    Perf09.shutdown = true;
+    Assert.True(thread.Join(60000));
+  }
+
   // Gives Enter only after the reporter has had time to print.
   class SlowEnter : TextReader {
     public override string ReadLine() { Thread.Sleep(1500); return ""; }
@@ -68,5 +76,26 @@ public class Perf09Tests {
     Perf09.DropDatabase(conn, "Perf09 ");
     Perf09.DropDatabase(conn, "NoSuchDatabase");
     Assert.Equal(Perf09.NumRows, Scalar("SELECT COUNT(*) FROM Simple"));
+  }
+
+  [Fact]
+  public void UpdaterWrapsAtTheEndAndCountsOnlyRowsItUpdated() {
+    Initialize();
+    RunUntil(Perf09.UpdateRowsThread, () => Perf09.rowsUpdated > Perf09.NumRows);
+    Assert.Equal(Perf09.rowsUpdated, Scalar("SELECT SUM(int_col) FROM Simple"));
+  }
+
+  [Fact]
+  public void ReaderCountsQueriesUntilShutdown() {
+    Initialize();
+    RunUntil(Perf09.ReaderThread, () => Perf09.queriesExecuted > 0);
+  }
+
+  [Fact]
+  public void ReporterPrintsCountsAndRatesEachSecond() {
+    Perf09.rowsUpdated = 2500;
+    Perf09.queriesExecuted = 3;
+    string output = Capture(() => RunUntil(Perf09.ReporterThread, () => { Thread.Sleep(1500); return true; }));
+    Assert.Equal("Updated 2500 rows (2500/sec) and executed 3 queries (3.00/sec) in 1 secs" + Environment.NewLine, output);
   }
 }
