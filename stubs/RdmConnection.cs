@@ -98,13 +98,21 @@ namespace Raima.Rdm {
   public class RdmCommand {
     readonly RdmConnection conn;
     readonly SqliteCommand inner = new SqliteCommand();
+    string text;
 
     internal RdmCommand(RdmConnection conn) {
       this.conn = conn;
       Parameters = new RdmParameterCollection(inner.Parameters);
     }
 
-    public string CommandText { get; set; }
+    // "VALUES :id, 0" is written without the parentheses that SQLite needs.
+    public string CommandText {
+      get => text;
+      set {
+        text = value;
+        inner.CommandText = Regex.Replace(value, @"\bVALUES\s+([^(\s].*)$", "VALUES ($1)", RegexOptions.IgnoreCase);
+      }
+    }
     public RdmParameterCollection Parameters { get; }
 
     public int ExecuteNonQuery() => conn.RunDatabaseStatement(CommandText) ? 0 : Prepare().ExecuteNonQuery();
@@ -113,8 +121,6 @@ namespace Raima.Rdm {
     SqliteCommand Prepare() {
       inner.Connection = conn.Sqlite ?? throw new InvalidOperationException("No database is open");
       inner.Transaction = conn.Transaction;
-      // "VALUES :id, 0" is written without the parentheses that SQLite needs.
-      inner.CommandText = Regex.Replace(CommandText, @"\bVALUES\s+([^(\s].*)$", "VALUES ($1)", RegexOptions.IgnoreCase);
       return inner;
     }
   }
