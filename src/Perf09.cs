@@ -18,18 +18,17 @@ public static partial class Perf09 {
     // reporter
     public static bool shutdown {
       // shutdown, rowsUpdated and queriesExecuted are kept in BenchmarkDriver fields, so every
-      // thread reads and writes the same values. rowsUpdated is stored in ReadCount and
-      // queriesExecuted in UpdateCount.
-      get { return BenchmarkDriver.Initialized; }
-      set { BenchmarkDriver.Initialized = value; }
+      // thread reads and writes the same values.
+      get { return BenchmarkDriver.Shutdown; }
+      set { BenchmarkDriver.Shutdown = value; }
     }
     public static int rowsUpdated {
-      get { return BenchmarkDriver.ReadCount; }
-      set { BenchmarkDriver.ReadCount = value; }
+      get { return BenchmarkDriver.RowsUpdated; }
+      set { BenchmarkDriver.RowsUpdated = value; }
     }
     public static int queriesExecuted {
-      get { return BenchmarkDriver.UpdateCount; }
-      set { BenchmarkDriver.UpdateCount = value; }
+      get { return BenchmarkDriver.QueriesExecuted; }
+      set { BenchmarkDriver.QueriesExecuted = value; }
     }
     public static RdmConnection conn {
       get { return BenchmarkDriver.Connection; }

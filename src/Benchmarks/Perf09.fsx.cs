@@ -13,9 +13,9 @@ namespace Benchmarks
   /// </summary>
   internal static class BenchmarkDriver
   {
-    internal static bool Initialized;
-    internal static int ReadCount;
-    internal static int UpdateCount;
+    internal static bool Shutdown;
+    internal static int RowsUpdated;
+    internal static int QueriesExecuted;
     internal static RdmConnection Connection;
     internal static Thread UpdaterThread;
     internal static Thread ReaderThread;
@@ -25,9 +25,9 @@ namespace Benchmarks
       int numRows = Perf09.NumRows;
       int unused = Perf09.transactionSize;
       // Reset before the threads start so counts cover only this run.
-      BenchmarkDriver.Initialized = false;
-      BenchmarkDriver.ReadCount = 0;
-      BenchmarkDriver.UpdateCount = 0;
+      BenchmarkDriver.Shutdown = false;
+      BenchmarkDriver.RowsUpdated = 0;
+      BenchmarkDriver.QueriesExecuted = 0;
       Unit unitVar0 = ExtraTopLevelOperators.PrintFormatLine(new PrintfFormat<Unit, TextWriter, Unit, Unit, Unit>("Perf09 Example"));
       Unit unitVar1 = ExtraTopLevelOperators.PrintFormatLine(new PrintfFormat<Unit, TextWriter, Unit, Unit, Unit>(""));
       BenchmarkDriver.Connection = new RdmConnection("host=local;openmode=s;tfstype=tfst;autocommit=off");
