@@ -1,6 +1,5 @@
 using Microsoft.FSharp.Core;
 using System;
-using System.Data.Common;
 using System.IO;
 using System.Threading;
 using Raima.Rdm;
@@ -22,8 +21,6 @@ namespace Benchmarks
     internal static Thread ReporterThread;
     internal static int TransactionCount;
     public static void Run() {
-      int numRows = Perf09.NumRows;
-      int unused = Perf09.transactionSize;
       // Reset before the threads start so counts cover only this run.
       BenchmarkDriver.Shutdown = false;
       BenchmarkDriver.RowsUpdated = 0;
@@ -51,7 +48,7 @@ namespace Benchmarks
       // using it when it closes.
       Perf09.reporter.Join();
       Unit unitVar3 = ExtraTopLevelOperators.PrintFormatLine(new PrintfFormat<Unit, TextWriter, Unit, Unit, Unit>(""));
-      ((DbConnection) Perf09.conn).Close();
+      Perf09.conn.Close();
       Unit unitVar4 = ExtraTopLevelOperators.PrintFormatLine(new PrintfFormat<Unit, TextWriter, Unit, Unit, Unit>(""));
       Unit unitVar5 = ExtraTopLevelOperators.PrintFormatLine(new PrintfFormat<Unit, TextWriter, Unit, Unit, Unit>(""));
       Unit unitVar6 = ExtraTopLevelOperators.PrintFormatLine(new PrintfFormat<Unit, TextWriter, Unit, Unit, Unit>("Hit <Enter> to continue"));
